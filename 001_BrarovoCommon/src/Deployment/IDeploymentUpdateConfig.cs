@@ -1,0 +1,9 @@
+namespace Brarovo.Common.Deployment
+{
+    using System;
+
+    public interface IDeploymentUpdateConfig
+    {
+        Uri UpdateUri { get; }
+    }
+}

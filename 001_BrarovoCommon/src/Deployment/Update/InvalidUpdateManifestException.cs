@@ -1,0 +1,11 @@
+using System;
+
+namespace Brarovo.Common.Deployment.Update
+{
+    public sealed class InvalidUpdateManifestException : Exception
+    {
+        public InvalidUpdateManifestException()
+        {
+        }
+    }
+}

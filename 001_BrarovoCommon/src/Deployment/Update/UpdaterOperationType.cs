@@ -1,0 +1,11 @@
+namespace Brarovo.Common.Deployment.Update
+{
+    /// <summary>
+    /// Тип операции обновления.
+    /// </summary>
+    public enum UpdaterOperationType
+    {
+        DownloadingVersionInfo,
+        DownloadingInstallerExecutable,
+    }
+}
