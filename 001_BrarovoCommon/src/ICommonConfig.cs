@@ -1,4 +1,3 @@
-using Brarovo.Framework.ConfigurationFramework;
 using Brarovo.Framework.Attributes.JetBrains;
 using Brarovo.Framework.Common;
 

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using log4net;
 using Microsoft;
-using Brarovo.Common.Data.Dto;
 using Brarovo.Framework.Attributes.JetBrains;
 using Brarovo.Framework.Common;
 
