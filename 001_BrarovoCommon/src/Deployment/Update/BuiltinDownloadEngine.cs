@@ -204,7 +204,7 @@ namespace Brarovo.Common.Deployment.Update
                     {
                         if (targetFi.Exists)
                         {
-                            context.Progress.Report(new DownloadProgressInfo(
+                            OnChildDownloadProgressChanged(context.Progress, new DownloadProgressInfo(
                                 context.Size, context.Size,
                                 context.Size, TimeSpan.Zero));
                             Log.Info("target file is already downloaded: " + targetFi.FullName);
@@ -224,7 +224,7 @@ namespace Brarovo.Common.Deployment.Update
                             {
                                 var result = t.GetAwaiter().GetResult();
                                 this.suspendNotificationsEvent.Wait(token);
-                                context.Progress.Report(new DownloadProgressInfo(
+                                OnChildDownloadProgressChanged(context.Progress, new DownloadProgressInfo(
                                     context.Size,
                                     context.Size,
                                     context.Size, TimeSpan.Zero));

@@ -104,7 +104,7 @@ namespace Brarovo.Common.Deployment.Update {
 					}
 				}
 
-				if (hasMismatch) {
+				if (index < commonParts.Count) {
 					commonParts.RemoveRange(index, commonParts.Count - index);
 				}
 			}
