@@ -4,10 +4,19 @@ namespace Brarovo.Common
 
     /// <summary>
     ///     The default common settings: the read-write values are user-scoped and are written
-    ///     by Save(), the read-only ones are application-scoped.
+    ///     by Save(), the read-only ones are application-scoped. Values are read and written
+    ///     under one lock, as downloads read them from several threads at once.
     /// </summary>
     internal sealed class DefaultCommonConfig : ApplicationSettingsBase, ICommonConfig
     {
+        private static readonly object mutex = new object();
+
+        public override object this[string propertyName]
+        {
+            get { lock (mutex) { return base[propertyName]; } }
+            set { lock (mutex) { base[propertyName] = value; } }
+        }
+
         [UserScopedSetting, DefaultSettingValue("False")]
         public bool CheckObjectInCacheForConverter
         {
@@ -117,7 +126,10 @@ namespace Brarovo.Common
         {
             try
             {
-                Save();
+                lock (mutex)
+                {
+                    Save();
+                }
                 return true;
             }
             catch (ConfigurationException)

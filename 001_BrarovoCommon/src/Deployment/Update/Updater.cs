@@ -273,13 +273,13 @@ namespace Brarovo.Common.Deployment.Update {
 						}
 						retryCounter--;
 						// retry after delay
-						Log.Warn( $@"Retrying update action after delay (attempt {UpdateRetryCount - retryCounter-1} of {UpdateRetryCount})" );
+						Log.Warn( $@"Retrying update action after delay (attempt {UpdateRetryCount - retryCounter + 1} of {UpdateRetryCount})" );
 						// Cancel() during this wait throws TaskCanceledException, which ends the
 						// loop with status Abort rather than Error.
 						await TaskEx.Delay( UpdateRetryInterval, cancelationSource.Token );
 					}
 				}
-			} catch ( TaskCanceledException ) {
+			} catch ( OperationCanceledException ) {
 				// A cancel during the download or the retry wait ends here. No InternalError is
 				// recorded.
 				Log.Info( "Downloading is canceled bu user." );
