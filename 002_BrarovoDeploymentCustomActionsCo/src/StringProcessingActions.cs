@@ -100,13 +100,13 @@ namespace Brarovo.Deployment.CustomActions.Common {
             // ignoring case.
             var regexMatchContentComparer = new FunctionalEqualityComparer<Match>(
                                                                                   (arg1, arg2) => arg1.Groups.Cast<Group>().Skip(1).Select(g => g.Value).SequenceEqual(arg2.Groups.Cast<Group>().Skip(1).Select(g => g.Value), StringComparer.InvariantCultureIgnoreCase),
-                                                                                  match => string.Join("|", match.Groups.Cast<Group>().Skip(1).Select(g => g.Value)).GetHashCode()
+                                                                                  match => StringComparer.InvariantCultureIgnoreCase.GetHashCode(string.Join("|", match.Groups.Cast<Group>().Skip(1).Select(g => g.Value)))
                 );
             // Two matches are the same option when the group named by parsingOptionId is equal,
             // ignoring case.
             var identityComparer = new FunctionalEqualityComparer<Match>(
                                                                          (arg1, arg2) => string.Equals(arg1.Groups[parsingOptionId].Value, arg2.Groups[parsingOptionId].Value, StringComparison.InvariantCultureIgnoreCase),
-                                                                         match => match.Groups[parsingOptionId].Value.GetHashCode());
+                                                                         match => StringComparer.InvariantCultureIgnoreCase.GetHashCode(match.Groups[parsingOptionId].Value));
 
             // Options the user added or edited, meaning user items that differ from every base
             // item.
