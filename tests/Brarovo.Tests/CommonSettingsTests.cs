@@ -46,8 +46,8 @@ namespace Brarovo.Tests
             Assert.Equal("http://127.0.0.1:8080/app/update/", context.UpdateUri.ToString());
             Assert.Equal("http://127.0.0.1:8080/app/update/updates.ini", context.GetFileLocationUri("updates.ini").ToString());
 
-            var absolute = new DeploymentUpdateConfig { Url = "http://127.0.0.2:81/elsewhere" };
-            Assert.Equal("http://127.0.0.2:81/elsewhere/", new DeploymentUpdateContext(new Uri("http://127.0.0.1:8080/app"), absolute).UpdateUri.ToString());
+            var absolute = new DeploymentUpdateConfig { Url = "http://127.0.0.1:9090/elsewhere" };
+            Assert.Equal("http://127.0.0.1:9090/elsewhere/", new DeploymentUpdateContext(new Uri("http://127.0.0.1:8080/app"), absolute).UpdateUri.ToString());
         }
 
         private sealed class DeploymentTestConfig : ICommonConfig
