@@ -50,10 +50,7 @@ namespace Brarovo.Tests
 
         public static string ETagOf(byte[] content)
         {
-            using (var sha = SHA256.Create())
-            {
-                return "\"" + BitConverter.ToString(sha.ComputeHash(content), 0, 8).Replace("-", string.Empty) + "\"";
-            }
+            return "\"" + TestFolder.Sha256Hex(content).Substring(0, 16) + "\"";
         }
 
         public void Dispose()
@@ -134,6 +131,14 @@ namespace Brarovo.Tests
             var path = Path.Combine(Path.GetTempPath(), "brarovo-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
+        }
+
+        public static string Sha256Hex(byte[] content)
+        {
+            using (var sha = SHA256.Create())
+            {
+                return BitConverter.ToString(sha.ComputeHash(content)).Replace("-", string.Empty);
+            }
         }
 
         public static byte[] RandomBytes(int length)

@@ -23,7 +23,7 @@ namespace Brarovo.Tests
                 server.Put("update/Setup.exe", TestFolder.RandomBytes(10));
                 server.Put("update/updates.ini", Encoding.ASCII.GetBytes(
                     "; update manifest\r\n[UpdateInfo]\r\nVersion = 2.0.0.0\r\n" +
-                    $"FileName=data/a.bin|sha256={BitConverter.ToString(ReleaseInfo.GetFileSha256Hash(Path.Combine(server.Root, "update/data/a.bin"))).Replace("-", string.Empty)}\r\n" +
+                    $"FileName=data/a.bin|sha256={TestFolder.Sha256Hex(data)}\r\n" +
                     "FileName1=Setup.exe\r\n"));
 
                 var releases = (await ReadReleasesAsync(server)).ToArray();

@@ -39,7 +39,7 @@ namespace Brarovo.Tests
         public async Task DownloadFillsTheVersionFolderAndRemovesOlderOnes()
         {
             var content = TestFolder.RandomBytes(5000);
-            using (var server = Serve("FileName=bin/app.dll|sha256=" + Sha256(content), ("bin/app.dll", content)))
+            using (var server = Serve("FileName=bin/app.dll|sha256=" + TestFolder.Sha256Hex(content), ("bin/app.dll", content)))
             {
                 var (updater, context, statuses) = Start(server);
                 var older = Path.Combine(updater.UpdatesStorageRootPath, "1.0.0.0");
@@ -61,7 +61,7 @@ namespace Brarovo.Tests
         [Fact]
         public async Task DownloadThatFailsItsChecksumIsRetriedThenEndsInError()
         {
-            using (var server = Serve("FileName=app.dll|sha256=" + Sha256(new byte[] { 9 }), ("app.dll", new byte[] { 1, 2 })))
+            using (var server = Serve("FileName=app.dll|sha256=" + TestFolder.Sha256Hex(new byte[] { 9 }), ("app.dll", new byte[] { 1, 2 })))
             {
                 var (updater, context, _) = Start(server);
                 var release = (await updater.GetUpdateInfoAsync(context)).ApplicableUpdates.Single();
@@ -142,14 +142,6 @@ namespace Brarovo.Tests
             updater.UpdaterStatusChanged += (sender, e) => statuses.Enqueue(e.UpdaterStatus);
             var context = new DeploymentUpdateContext(server.BaseUri, new DeploymentUpdateConfig()) { CurrentVersion = new Version(1, 0) };
             return (updater, context, statuses);
-        }
-
-        private static string Sha256(byte[] content)
-        {
-            using (var sha = System.Security.Cryptography.SHA256.Create())
-            {
-                return BitConverter.ToString(sha.ComputeHash(content)).Replace("-", string.Empty);
-            }
         }
 
         private static async Task WaitFor(Func<bool> condition)
