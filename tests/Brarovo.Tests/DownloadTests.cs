@@ -42,6 +42,26 @@ namespace Brarovo.Tests
         }
 
         [Fact]
+        public async Task OneSourceArrivesAtEachOfItsTargets()
+        {
+            using (var server = new HttpFileServer())
+            {
+                var content = TestFolder.RandomBytes(20000);
+                var uri = server.Put("twice.bin", content);
+                var destination = TestFolder.Create();
+                var progress = new ProgressRecorder();
+
+                var batch = await new DownloadManager(new BuiltinDownloadEngine(), destination)
+                    .QueueBatchAsync("twice", new[] { (uri, "one.bin"), (uri, Path.Combine("sub", "two.bin")) });
+                var files = await batch.Run(progress, CancellationToken.None);
+
+                Assert.Equal(2, files.Distinct().Count());
+                Assert.All(files, file => Assert.Equal(content, File.ReadAllBytes(file)));
+                Assert.Equal(batch.TotalSize, progress.Reports.Max(info => info.TotalBytesDownloaded));
+            }
+        }
+
+        [Fact]
         public async Task PartialCacheFileIsResumedWithARangeRequest()
         {
             using (var server = new HttpFileServer())

@@ -121,20 +121,20 @@ namespace Brarovo.Common.Deployment.Update
                 return new KeyValuePair<FileDownloadContext, string>(context, entry.Item2);
             })).ConfigureAwait(continueOnCapturedContext: false);
 
-            return new InternalFileBatch(result.ToDictionary(pair => pair.Key, pair => pair.Value));
+            return new InternalFileBatch(result);
         }
 
         /// <inheritdoc />
         private sealed class InternalFileBatch : IDownloadFileBatch
         {
-            private readonly Dictionary<Uri, DownloadProgressInfo> jobRunDetails = new Dictionary<Uri, DownloadProgressInfo>();
+            private readonly Dictionary<string, DownloadProgressInfo> jobRunDetails = new Dictionary<string, DownloadProgressInfo>();
             private readonly ManualResetEventSlim suspendNotificationsEvent = new ManualResetEventSlim(initialState: true);
 
-            public InternalFileBatch(IDictionary<FileDownloadContext, string> content)
+            public InternalFileBatch(IList<KeyValuePair<FileDownloadContext, string>> content)
             {
                 this.Files = content ?? throw new ArgumentNullException(nameof(content));
                 this.TotalSize = this.Files.Aggregate(0L, (i, pair) => i + pair.Key.Size);
-                this.CachedSize = content.Keys.Aggregate(0L, (i, context) =>
+                this.CachedSize = content.Select(pair => pair.Key).Aggregate(0L, (i, context) =>
                 {
                     var path = context.CachePath;
                     if (context.LoaderTask != null && context.LoaderTask.Status == TaskStatus.RanToCompletion)
@@ -147,7 +147,7 @@ namespace Brarovo.Common.Deployment.Update
                 });
             }
 
-            private IDictionary<FileDownloadContext, string> Files { get; }
+            private IList<KeyValuePair<FileDownloadContext, string>> Files { get; }
             public long TotalSize { get; }
 
             public void Suspend()
@@ -283,14 +283,13 @@ namespace Brarovo.Common.Deployment.Update
                         if(!this.suspendNotificationsEvent.IsSet)
                             return;
 
-                        if (!Monitor.TryEnter(context))
-                            return;
+                        Monitor.Enter(context);
                         try
                         {
                             long totalDownloaded;
                             lock (this.jobRunDetails)
                             {
-                                this.jobRunDetails[entry.Key.Uri] = value;
+                                this.jobRunDetails[entry.Value] = value;
                                 totalDownloaded = this.jobRunDetails.Aggregate(0L,
                                     (i, pair) => i + pair.Value.TotalBytesDownloaded);
                                 this.CachedSize = totalDownloaded;
