@@ -178,9 +178,9 @@ namespace Brarovo.Deployment.CustomActions.Common {
             // effect here.
             switch (type & (LocatorTypes.FileName | LocatorTypes.RawValue)) {
             case LocatorTypes.Directory:
-                converted = Environment.ExpandEnvironmentVariables(converted);
-                // Expands environment variables and resolves a relative path against the current
-                // directory.
+                converted = Environment.ExpandEnvironmentVariables(value as string ?? converted);
+                // Takes a string value without the "#%" marker of an expandable string, expands
+                // environment variables and resolves a relative path against the current directory.
                 converted = Path.GetFullPath(converted);
                 if (!Directory.Exists(converted)) {
                     Trace.TraceInformation("Directory not found: {0}", converted);
@@ -191,7 +191,7 @@ namespace Brarovo.Deployment.CustomActions.Common {
                 converted = converted.EndsWith(DirectorySeparator) || converted.EndsWith(AltDirectorySeparator) ? converted : converted + DirectorySeparator;
                 goto case LocatorTypes.RawValue;
             case LocatorTypes.FileName:
-                converted = Environment.ExpandEnvironmentVariables(converted);
+                converted = Environment.ExpandEnvironmentVariables(value as string ?? converted);
                 converted = Path.GetFullPath(converted);
                 if (File.Exists(converted)) {
                     goto case LocatorTypes.RawValue;

@@ -78,6 +78,8 @@ namespace Brarovo.Tests
                 {
                     user.SetValue("Folder", folder);
                     user.SetValue("File", file);
+                    user.SetValue("ExpandFolder", folder, RegistryValueKind.ExpandString);
+                    user.SetValue("ExpandFile", file, RegistryValueKind.ExpandString);
                     user.SetValue("NoFile", file + ".missing");
                     user.SetValue("Count", 5, RegistryValueKind.DWord);
                     user.SetValue("List", new[] { "a", "b" }, RegistryValueKind.MultiString);
@@ -88,14 +90,14 @@ namespace Brarovo.Tests
                     machine.SetValue("Hive", "machine");
                 }
                 var session = Session(Idt("Property\tRoot\tKey\tName\tType\ns72\ti2\ts255\tS255\tI2\nExRegLocator\tProperty",
-                    $"FOLDER\t1\t{key}\tFolder\t0", $"FILE\t1\t{key}\tFile\t", $"NOFILE\t1\t{key}\tNoFile\t1", $"COUNT\t1\t{key}\tCount\t2",
+                    $"FOLDER\t1\t{key}\tFolder\t0", $"FILE\t1\t{key}\tFile\t", $"EXPANDFOLDER\t1\t{key}\tExpandFolder\t0", $"EXPANDFILE\t1\t{key}\tExpandFile\t1", $"NOFILE\t1\t{key}\tNoFile\t1", $"COUNT\t1\t{key}\tCount\t2",
                     $"LIST\t1\t{key}\tList\t2", $"HIVE\t-1\t{key}\tHive\t2", $"NOKEY\t1\t{key}\\none\tX\t2"));
                 session["ALLUSERS"] = "1";
                 session["NOFILE"] = session["NOKEY"] = "kept";
 
                 Assert.Equal(ActionResult.Success, RegistryActions.ExRegLocator(session));
 
-                Assert.Equal(folder + Path.DirectorySeparatorChar, session["FOLDER"]);
+                Assert.Equal(new[] { folder + Path.DirectorySeparatorChar, folder + Path.DirectorySeparatorChar, file }, new[] { session["FOLDER"], session["EXPANDFOLDER"], session["EXPANDFILE"] });
                 Assert.Equal(new[] { file, "kept", "#5", "a[~]b", "machine", "kept" }, new[] { session["FILE"], session["NOFILE"], session["COUNT"], session["LIST"], session["HIVE"], session["NOKEY"] });
             }
             finally
