@@ -15,6 +15,7 @@ namespace Brarovo.Deployment.CustomActions.Common {
         /// <summary>
         /// StringReplaceParams holds CustomActionData pairs "Target=pattern|replacement". Each
         /// target property is formatted, then every ordinal occurrence of the pattern is replaced.
+        /// A pattern that formats to an empty string replaces nothing.
         /// </summary>
         [CustomAction]
         public static ActionResult StringReplaceAction(Session session) {
@@ -29,7 +30,8 @@ namespace Brarovo.Deployment.CustomActions.Common {
                     // references in them are resolved first.
                     var pattern = session.Format(replacingParts[0]);
                     var replacement = replacingParts.Length > 1 ? session.Format(replacingParts[1]) : string.Empty;
-                    session[targetPropertyName] = session.Format(session[targetPropertyName]).Replace(pattern, replacement);
+                    var target = session.Format(session[targetPropertyName]);
+                    session[targetPropertyName] = pattern.Length == 0 ? target : target.Replace(pattern, replacement);
                 }
             }
             return ActionResult.Success;

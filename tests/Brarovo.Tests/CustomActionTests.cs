@@ -19,10 +19,12 @@ namespace Brarovo.Tests
             var session = Session();
             session["DIR"] = "/opt";
             session["TARGET"] = "old [DIR] old";
-            session["StringReplaceParams"] = "TARGET=old|new|er";
+            session["OTHER"] = "kept [DIR]";
+            session["StringReplaceParams"] = "TARGET=old|new|er;OTHER=[EMPTY]|x";
 
             Assert.Equal(ActionResult.Success, StringProcessingActions.StringReplaceAction(session));
             Assert.Equal("new|er /opt new|er", session["TARGET"]);
+            Assert.Equal("kept /opt", session["OTHER"]);
         }
 
         [Fact]
