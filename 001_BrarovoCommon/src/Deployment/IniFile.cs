@@ -139,9 +139,8 @@ namespace Brarovo.Common.Deployment
                 if (value != IntPtr.Zero)
                     Marshal.FreeCoTaskMem(value);
             }
-            // When nothing was read, splitting the empty string yields one empty name, which the
-            // caller then adds as a section.
-            return result.Split(SectionSplitter);
+            // Empty names are dropped, so a file without sections gives none.
+            return result.Split(new[] { SectionSplitter }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private IEnumerable<string> ReadAllKeysBySection(string section)
@@ -161,7 +160,7 @@ namespace Brarovo.Common.Deployment
                 if (value != IntPtr.Zero)
                     Marshal.FreeCoTaskMem(value);
             }
-            return result.Split(SectionSplitter);
+            return result.Split(new[] { SectionSplitter }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>
