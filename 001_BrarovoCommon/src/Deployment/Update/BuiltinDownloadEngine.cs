@@ -289,7 +289,10 @@ namespace Brarovo.Common.Deployment.Update
                             long totalDownloaded;
                             lock (this.jobRunDetails)
                             {
-                                this.jobRunDetails[entry.Value] = value;
+                                // Reports posted through Progress<T> may come late: an older one
+                                // does not take back what the file has already downloaded.
+                                if (!this.jobRunDetails.TryGetValue(entry.Value, out var last) || last.TotalBytesDownloaded <= value.TotalBytesDownloaded)
+                                    this.jobRunDetails[entry.Value] = value;
                                 totalDownloaded = this.jobRunDetails.Aggregate(0L,
                                     (i, pair) => i + pair.Value.TotalBytesDownloaded);
                                 this.CachedSize = totalDownloaded;
