@@ -470,12 +470,11 @@ namespace Brarovo.Common.Deployment.Update {
 			// then any executable. With none, the InvalidOperationException becomes status Error
 			// in ApplyAsync.
 			var executable = requestedFiles.Where( s => !string.IsNullOrEmpty( s ) && ".exe".Equals( Path.GetExtension( s ), StringComparison.InvariantCultureIgnoreCase ) && File.Exists( s ) ).OrderBy( s => Path.GetDirectoryName( s )?.Length ?? 0 ).ToArray();
-			var setupExe = executable.FirstOrDefault( s => Path.GetFileName( s ).StartsWith( "Setup", StringComparison.InvariantCultureIgnoreCase ) );
-			if ( setupExe == null ) {
-				setupExe = executable.FirstOrDefault( s => "UpdateLoader.exe".Equals( Path.GetFileName( s ), StringComparison.InvariantCultureIgnoreCase ) ) ?? executable.FirstOrDefault() ?? throw new InvalidOperationException( "There is no setup executable in batch" );
+			var updateExecutable = executable.FirstOrDefault( s => Path.GetFileName( s ).StartsWith( "Setup", StringComparison.InvariantCultureIgnoreCase ) );
+			if ( updateExecutable == null ) {
+				updateExecutable = executable.FirstOrDefault( s => "UpdateLoader.exe".Equals( Path.GetFileName( s ), StringComparison.InvariantCultureIgnoreCase ) ) ?? executable.FirstOrDefault() ?? throw new InvalidOperationException( "There is no setup executable in batch" );
 			}
 
-			var updateExecutable = setupExe;
 			var updateParams = GetUpdateParams( context );
 
 			Log.InfoFormat( "Starting installer executable process; FilePath: '{0}'; Params: {1}; SpecialUserCredentials: {2}; Domain: '{3}'; UserName: '{4}'", updateExecutable,
@@ -487,20 +486,20 @@ namespace Brarovo.Common.Deployment.Update {
 			if ( IsAutoUpdatePossible() ) {
 				Log.Info( "Trying to invoke autoupdate service" );
 				var invokeResult = await UpdateServiceCaller.TryInvokeAsync( updateExecutable, updateParams );
-				// Item1 false means the service could not run the update, so a direct start is
-				// attempted. Item1 true with a non-success result throws, with no direct-start
+				// isSuccess false means the service could not run the update, so a direct start is
+				// attempted. isSuccess true with a non-success result throws, with no direct-start
 				// fallback.
-				if ( invokeResult.Item1 ) {
-					switch ( invokeResult.Item2.ExecutionResult ) {
+				if ( invokeResult.isSuccess ) {
+					switch ( invokeResult.result.ExecutionResult ) {
 					case RunApplicationResult.ExecuteApplicationResult.Success:
 						break;
 					case RunApplicationResult.ExecuteApplicationResult.UnknownError:
 						throw new UpdateLaunchingFailedException( "Autoupdate service invocation error",
-																  invokeResult.Item2.Error );
+																  invokeResult.result.Error );
 					default:
 						throw new UpdateLaunchingFailedException( string.Format( "Autoupdate service encountered  a error ({0}, ExitCode = {1}).",
-																				 invokeResult.Item2?.ExecutionResult,
-																				 invokeResult.Item2?.ExitCode ) );
+																				 invokeResult.result?.ExecutionResult,
+																				 invokeResult.result?.ExitCode ) );
 					}
 					return;
 				} else {
