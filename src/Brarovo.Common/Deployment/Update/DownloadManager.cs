@@ -11,7 +11,7 @@ namespace Brarovo.Common.Deployment.Update {
 
 	public class DownloadManager {
 		static DownloadManager() {
-			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | (SecurityProtocolType)768 | (SecurityProtocolType)3072;
+			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 		}
 
 		private readonly IDownloadEngine engine;
