@@ -86,8 +86,8 @@ namespace Brarovo.Common.Deployment.Update
             request.Method = "HEAD";
             using (var response = await request.GetResponseAsync().ConfigureAwait(continueOnCapturedContext: false))
             {
-                var idx = cache.Get(request.RequestUri, response.Headers);
-                return fileContextCache.GetOrAdd(idx, tuple => new FileDownloadContext
+                var cachePath = cache.Get(request.RequestUri, response.Headers);
+                return fileContextCache.GetOrAdd(cachePath, key => new FileDownloadContext
                 {
                     Uri = source,
                     Size = response.ContentLength,
@@ -100,7 +100,7 @@ namespace Brarovo.Common.Deployment.Update
                             response.Headers[HttpResponseHeader.AcceptRanges],
                             "bytes",
                             StringComparison.OrdinalIgnoreCase),
-                    CachePath = idx,
+                    CachePath = cachePath,
                     Progress = new Progress<DownloadProgressInfo>(),
                     CancelationEvent = new CountdownEvent(0),
                 });
@@ -303,7 +303,7 @@ namespace Brarovo.Common.Deployment.Update
                         }
                         finally
                         {
-                            Monitor.Exit(entry.Key);
+                            Monitor.Exit(context);
                         }
                     }
                 })));
@@ -319,7 +319,7 @@ namespace Brarovo.Common.Deployment.Update
                     var cancelationWait = ThreadPool.RegisterWaitForSingleObject(context.CancelationEvent.WaitHandle, (state, @out) =>
                     {
                         (state as CancellationTokenSource).Cancel();
-                    }, cts, -1, true);
+                    }, cts, Timeout.Infinite, true);
                     try
                     {
                         // Validate path -- try to resume previous downloads
