@@ -46,14 +46,13 @@ namespace Brarovo.Common.Deployment.Update {
 						}
                     );
 
-					var releases = new[] {
+					return new[] {
 						ReleaseInfo.Create(
 							version,
 							0,
 							MapLayoutFromUris(map.Keys)
-								.Select(tuple => (tuple.source, tuple.target, map.TryGetValue(tuple.source, out var pair) ? pair : null)))
+								.Select(tuple => (tuple.source, tuple.target, map.TryGetValue(tuple.source, out var checksum) ? checksum : null)))
 					};
-					return releases;
 				} catch (Exception e) {
                     Log.Warn("Error parsing list of file sources:", e);
 				}
@@ -88,13 +87,12 @@ namespace Brarovo.Common.Deployment.Update {
 			// last part is always file name and we don't have to take its value into account
 			commonParts.RemoveAt(commonParts.Count - 1);
 
-			var pathEntries = locations.Select(uri => (uri, uri.LocalPath.Split(delimiters, StringSplitOptions.RemoveEmptyEntries))).ToArray();
-			foreach (var tuple in pathEntries.Skip(1)) {
+			var pathEntries = locations.Select(uri => (uri, components: uri.LocalPath.Split(delimiters, StringSplitOptions.RemoveEmptyEntries))).ToArray();
+			foreach (var (_, components) in pathEntries.Skip(1)) {
 				if (commonParts.Count == 0) {
 					break;
 				}
 
-				var components = tuple.Item2;
 				var index = 0;
 				var hasMismatch = true;
 				for (; index < Math.Min(commonParts.Count, components.Length - 1); index++) {
@@ -109,7 +107,7 @@ namespace Brarovo.Common.Deployment.Update {
 				}
 			}
 
-			return pathEntries.Select(tuple => (tuple.uri, Path.Combine(tuple.Item2.Skip(commonParts.Count).ToArray())));
+			return pathEntries.Select(tuple => (tuple.uri, Path.Combine(tuple.components.Skip(commonParts.Count).ToArray())));
 		}
 
 		private async Task<(string version, IEnumerable<string> content)> GetUpdateManifest(DownloadManager manager, Uri uriIniFile) {
