@@ -112,12 +112,12 @@ namespace Brarovo.Deployment.CustomActions.Common {
 
             // Options the user added or edited, meaning user items that differ from every base
             // item.
-            var removedOptions = userList.Except(baseList, regexMatchContentComparer);
+            var userAddedOrEditedOptions = userList.Except(baseList, regexMatchContentComparer);
             // Base options the user deleted or edited.
-            var addedOptions = baseList.Except(userList, regexMatchContentComparer);
+            var userDeletedOrEditedOptions = baseList.Except(userList, regexMatchContentComparer);
             // Union keeps the first occurrence, so the user's item wins over a desired item with
             // the same id. Except and Union also drop duplicates.
-            var result = removedOptions.Union(newList.Except(addedOptions, identityComparer), identityComparer);
+            var result = userAddedOrEditedOptions.Union(newList.Except(userDeletedOrEditedOptions, identityComparer), identityComparer);
             return result.OrderBy(match => match.Groups[parsingOptionId].Value);
         }
 
