@@ -100,8 +100,7 @@ namespace Brarovo.Deployment.CustomActions.Common {
                                 var key = (string)record["Key"];
                                 var name = (string)record["Name"];
                                 // An empty Type column means a file lookup in the 32-bit view.
-                                var typeRaw = record["Type"] ?? (object)LocatorTypes.FileName;
-                                var type = (LocatorTypes)typeRaw;
+                                var type = (LocatorTypes)(record["Type"] ?? LocatorTypes.FileName);
 
                                 if (string.IsNullOrEmpty(property)) {
                                     throw new ArgumentNullException("property");
